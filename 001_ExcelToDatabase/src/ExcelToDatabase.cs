@@ -153,7 +153,7 @@ namespace ExcelToDatabase
         {
             if (_WriteError != null)
             {
-                WriteToFile(Message);
+                WriteToFile(Message + Environment.NewLine);
             }
             else
             {
@@ -167,7 +167,7 @@ namespace ExcelToDatabase
             try
             {
                 // Opens in append mode, so several runs add to the same log. Text is written as
-                // given, with no newline added, so WriteMessage lines run together in the file.
+                // given; each message and error already ends its line.
                 outputMessageFile = new StreamWriter(_WriteError, true);
                 outputMessageFile.Write(Message);
             }
@@ -222,9 +222,10 @@ namespace ExcelToDatabase
                 // first '='. For "/DBName:Sales" the value is "Sales". With neither separator
                 // Position stays 0, so only the first character is dropped.
                 ArgumentValue = ArgumentVal.Substring(Position + 1, ArgumentVal.Length - Position - 1);
-                // Each keyword is matched with Contains on the whole upper-cased argument, value
-                // included, and the tests are not exclusive. One argument can therefore set more
-                // than one property, and a later argument overwrites an earlier one.
+                // Each keyword is matched with Contains on the upper-cased part before the
+                // separator, so a value never sets a property. A later argument overwrites an
+                // earlier one.
+                if (Position > 0) ArgumentUpper = ArgumentUpper.Substring(0, Position);
                 if (ArgumentUpper.Contains("SVRNAME"))
                 {
                     Arguments.SVRName = ArgumentValue;

@@ -101,15 +101,18 @@ namespace ExcelToDB
 		private bool IsTrusted = true;
 
 		/// <summary>
-		/// These fields are assigned directly, so credentials passed here leave IsTrusted true and
-		/// the string still uses integrated security.
+		/// A user name given here switches to SQL login through the properties; an empty one, as
+		/// the shorter constructors pass, keeps integrated security.
 		/// </summary>
 		public ConnectionString(SvrDbInfo D_Info, int Timeout, string Username, string Password)
 		{
 			_D_Info = D_Info;
 			_Timeout = Timeout;
-			_UserName = Username;
-			_Password = Password;
+			if (!String.IsNullOrEmpty(Username))
+			{
+				UserName = Username;
+				this.Password = Password;
+			}
 		}
 
 		/// <summary>
@@ -206,9 +209,9 @@ namespace ExcelToDB
 
 		private bool _X_Header = true;
 		/// <summary>
-		/// Row 2 is the 1-based default, which skips a header row.
+		/// -1 means not given: X_Header then decides whether the first row is skipped.
 		/// </summary>
-		private int _X_StartRow = 2;
+		private int _X_StartRow = -1;
 		/// <summary>
 		/// -1 means read up to the sheet's last used row.
 		/// </summary>
@@ -460,9 +463,7 @@ namespace ExcelToDB
 					// indexes. For example, X_StartRow 2 and X_EndRow 10 read indexes 1 through 9,
 					// which is nine rows. A value of -1 keeps the result of the line above.
 					if (X_EndRow != -1) LastRow = X_EndRow - 1;
-					// Because X_StartRow defaults to 2, this overrides the X_Header choice unless
-					// X_StartRow is set to -1. With the default, the first row is skipped whatever
-					// X_Header says.
+					// A start row given overrides the X_Header choice.
 					if (X_StartRow != -1) StartRow = X_StartRow - 1;
 					for (int i=StartRow; i<LastRow+1; i++)
 					{
@@ -553,9 +554,7 @@ namespace ExcelToDB
 				CONN.Open();
 				//using sqlbulkcopy
 				SqlBulkCopy SBC = new SqlBulkCopy(CONN);
-				// The destination is given TBLName as written, without the bracketing that
-				// GetSQLTableName applies.
-				SBC.DestinationTableName = InternalConnString.D_Info.TBLName;
+				SBC.DestinationTableName = this.GetSQLTableName(InternalConnString.D_Info.TBLName);
 				SBC.WriteToServer(RowsFromCollection(Data.Rows));
 				SBC.Close();
 				
