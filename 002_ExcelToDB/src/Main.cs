@@ -386,27 +386,27 @@ namespace ExcelToDB
 			return Output;
 		}
 
-		void DeletePreviousInfo(ConnectionString ConnString)
+		/// <summary>
+		/// The delete runs on the caller's open connection, inside its transaction. False means it
+		/// failed and was reported.
+		/// </summary>
+		bool DeletePreviousInfo(ConnectionString ConnString, SqlTransaction Transaction)
 		{
-			SqlConnection CONN = new SqlConnection(ConnString.ToString());
-			SqlCommand CMD = new SqlCommand("Delete From " + this.GetSQLTableName(ConnString.D_Info.TBLName), CONN);
+			SqlConnection CONN = Transaction.Connection;
+			SqlCommand CMD = new SqlCommand("Delete From " + this.GetSQLTableName(ConnString.D_Info.TBLName), CONN, Transaction);
 			CMD.CommandTimeout = ConnString.Timeout;
 			try
 			{
 				WriteMessage("Deleting Previous Information From Table \"" + ConnString.D_Info.TBLName + "\"");
-				CONN.Open();
 				CMD.ExecuteNonQuery();
 			}
 			catch(Exception Err)
 			{
 				WriteMessage("Error deleting Previous Information From Table \"" + ConnString.D_Info.TBLName + "\"");
 				WriteError(Err);
+				return false;
 			}
-			finally
-			{
-				if (CONN != null)
-					CONN.Close();
-			}
+			return true;
 		}
 		#endregion
 		
@@ -496,14 +496,17 @@ namespace ExcelToDB
 				{
 					WriteMessage("Error Processing Worksheet \"" + WorkBookName + "\"");
 					WriteError(Err);
+					return null;
 				}	
 			}
 			catch(Exception Err)
 			{
 				WriteMessage("Error Processing Excel Document");
 				WriteError(Err);
+				return null;
 			}
-			// The same DataTable instance that was passed in is refilled and returned.
+			// The same DataTable instance that was passed in is refilled and returned. A sheet that
+			// could not be read in full gives null instead, so nothing is imported from it.
 			return tblStructure;
 		}
 
@@ -534,14 +537,10 @@ namespace ExcelToDB
 				return;
 			}
 			DataTable Data = TableFromExcelWorksheet(InternalConnString);
-			// A null table means the structure lookup failed. Returning here happens before any
-			// delete runs.
+			// A null table means the structure lookup or the reading of the sheet failed.
+			// Returning here happens before any delete runs.
 			if (Data == null)
 				return;
-			// The delete runs after the sheet has been read and on its own connection. It is not
-			// part of the bulk copy that follows.
-			if (TrnctTBL)
-				DeletePreviousInfo(InternalConnString);
 		
 			SqlConnection CONN = new SqlConnection(InternalConnString.ToString());
 			SqlCommand CMD = new SqlCommand();
@@ -550,13 +549,20 @@ namespace ExcelToDB
 
 			try
 			{
-				WriteMessage("Processing Information from the Excel Document");
 				CONN.Open();
+				// The delete and the bulk copy share one transaction, so the previous rows go only
+				// when the new ones are in. A failed delete or copy leaves it uncommitted, and
+				// closing the connection rolls it back.
+				SqlTransaction TRAN = CONN.BeginTransaction();
+				if (TrnctTBL && !DeletePreviousInfo(InternalConnString, TRAN))
+					return;
+				WriteMessage("Processing Information from the Excel Document");
 				//using sqlbulkcopy
-				SqlBulkCopy SBC = new SqlBulkCopy(CONN);
+				SqlBulkCopy SBC = new SqlBulkCopy(CONN, SqlBulkCopyOptions.Default, TRAN);
 				SBC.DestinationTableName = this.GetSQLTableName(InternalConnString.D_Info.TBLName);
 				SBC.WriteToServer(RowsFromCollection(Data.Rows));
 				SBC.Close();
+				TRAN.Commit();
 				
 				WriteMessage("Successfully Processed [" + Data.Rows.Count + "] Rows");
 			}

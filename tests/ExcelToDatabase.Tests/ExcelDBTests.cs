@@ -43,13 +43,15 @@ namespace ExcelToDatabase.Tests
 		}
 
 		[Fact]
-		public void SheetOutOfRangeIsReported()
+		public void SheetThatCannotBeReadIsReportedAndGivesNull()
 		{
-			ExcelDB Excel = new ExcelDB(Book, Connection);
+			ExcelDB Excel = new ExcelDB(Book, Connection, true, false);
 			Exception Error = null;
 			Excel.ExceptionEvnt += Args => Error = Args.Error;
-			Excel.TableFromExcelWorksheet(People(), 2);
+			Assert.Null(Excel.TableFromExcelWorksheet(People(), 2));
 			Assert.IsType<IndexOutOfRangeException>(Error);
+			// Without a header row, the sheet's "Age" heading has to go into the int column.
+			Assert.Null(Excel.TableFromExcelWorksheet(People(), 0));
 		}
 
 		[Fact]

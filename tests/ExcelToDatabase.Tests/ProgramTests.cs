@@ -112,6 +112,17 @@ namespace ExcelToDatabase.Tests
 			Assert.Equal(Names.Split(','), Sql(Database, "select Name from Names"));
 		}
 
+		[Theory]
+		[InlineData("Unreadable", "create table People (Name nvarchar(50))", "ExcelToDB.dll")]
+		[InlineData("CopyRefused", "create table People (Name nvarchar(50), Age int not null default 0)", "data/people.xls")]
+		[InlineData("DeleteRefused", "create table People (Name nvarchar(50)); create trigger Keep before delete on People begin select raise(abort, 'no delete'); end", "data/people.xls")]
+		public void FailedImportKeepsThePreviousRows(string Database, string Create, string File)
+		{
+			Sql(Database, Create + "; insert into People (Name) values ('Old')", true);
+			Run(Import(Database, "People", "/FileName:" + Path.Combine(AppContext.BaseDirectory, File)));
+			Assert.Equal(new[] { "Old" }, Sql(Database, "select Name from People"));
+		}
+
 		[Fact]
 		public void UserNameLogsInWithSqlLogin()
 		{
