@@ -46,6 +46,12 @@ namespace ExcelToDatabase
         public int X_EndRow
         { get; set; }
 
+        /// <summary>
+        /// False once XStartRow or XEndRow was given a value that is not a number.
+        /// </summary>
+        public bool X_RowsValid
+        { get; set; }
+
         public string ErrorOutput
         { get; set; }
 
@@ -57,6 +63,7 @@ namespace ExcelToDatabase
             TrnctTBL = true;
             X_StartRow = -1;
             X_EndRow = -1;
+            X_RowsValid = true;
         }
     }
 
@@ -104,7 +111,7 @@ namespace ExcelToDatabase
             {
                 ExcelToDatabasecls = new ExcelDB(Arguments.FileName, SQLConnection, Arguments.TrnctTBL, Arguments.X_Header);
             }
-            else if (Arguments.X_StartRow < 1 && Arguments.X_EndRow > 1)
+            else if (Arguments.X_StartRow < 1 && Arguments.X_EndRow >= 1)
             {
                 ExcelToDatabasecls = new ExcelDB(Arguments.FileName, SQLConnection, Arguments.TrnctTBL, Arguments.X_Header, Arguments.X_EndRow);
             }
@@ -273,9 +280,10 @@ namespace ExcelToDatabase
                 }
                 catch
                 {
-                    // A bad number is reported, but parsing continues and the row keeps its
-                    // earlier value, -1 if none was given.
+                    // A bad number is reported and parsing continues; X_RowsValid then stops the
+                    // import in XStartEndRowValid.
                     WriteError(new ArgumentException("XStartRow is not a valid int32"));
+                    Arguments.X_RowsValid = false;
                 }
                 try
                 {
@@ -287,6 +295,7 @@ namespace ExcelToDatabase
                 catch
                 {
                     WriteError(new ArgumentException("XEndRow is not a valid int32"));
+                    Arguments.X_RowsValid = false;
                 }
             }
             return Arguments;
@@ -409,6 +418,10 @@ namespace ExcelToDatabase
         static bool XStartEndRowValid(CmdArguments Arguments)
         {
             bool StartRowBelowEndRow = true;
+            if (!Arguments.X_RowsValid)
+            {
+                return false;
+            }
             if (Arguments.X_EndRow == -1 || Arguments.X_StartRow == -1)
             {
                 return true;

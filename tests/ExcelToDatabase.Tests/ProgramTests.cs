@@ -79,7 +79,7 @@ namespace ExcelToDatabase.Tests
 		[Theory]
 		[InlineData("/FileName:missing.xls", "Excel File does not exist in the Location")]
 		[InlineData("/XStartRow:5 /XEndRow:2", "XStartRow cannot be greater than XEndRow")]
-		[InlineData("/XStartRow:abc /TBLName:", "XStartRow is not a valid int32")]
+		[InlineData("/XStartRow:abc", "XStartRow is not a valid int32")]
 		[InlineData("/DBName: /FileName:dbnames.xls", "DBName was not specified")]
 		public void BadArgumentsAreReported(string Options, string Error)
 		{
