@@ -73,7 +73,7 @@ namespace ExcelToDatabase
         /// Path of the log file. While null, messages go to standard output and errors go to
         /// standard error.
         /// </summary>
-        private static string _WriteError = null;
+        private static string _ErrorOutput = null;
 
         static void Main(string[] args)
         {
@@ -89,7 +89,7 @@ namespace ExcelToDatabase
             }
             // Set only after validation, so errors found while parsing and validating still go to
             // the console even when /ErrorOutput is given.
-            _WriteError = Arguments.ErrorOutput;
+            _ErrorOutput = Arguments.ErrorOutput;
             SvrDbInfo SettingsForConnection = new SvrDbInfo(Arguments.SVRName, Arguments.DBName, Arguments.TBLName);
             ConnectionString SQLConnection = null;
             // Only USRName decides the login mode. With no user name the connection is built
@@ -145,7 +145,7 @@ namespace ExcelToDatabase
             StringBuilder outputMessage = new StringBuilder();
             outputMessage.AppendLine(Exc.Message);
             outputMessage.AppendLine(Exc.StackTrace);
-            if (_WriteError != null)
+            if (_ErrorOutput != null)
             {
                 WriteToFile(outputMessage.ToString());
             }
@@ -158,7 +158,7 @@ namespace ExcelToDatabase
 
         static void WriteMessage(string Message)
         {
-            if (_WriteError != null)
+            if (_ErrorOutput != null)
             {
                 WriteToFile(Message + Environment.NewLine);
             }
@@ -175,7 +175,7 @@ namespace ExcelToDatabase
             {
                 // Opens in append mode, so several runs add to the same log. Text is written as
                 // given; each message and error already ends its line.
-                outputMessageFile = new StreamWriter(_WriteError, true);
+                outputMessageFile = new StreamWriter(_ErrorOutput, true);
                 outputMessageFile.Write(Message);
             }
             catch (Exception ex)
@@ -183,7 +183,7 @@ namespace ExcelToDatabase
                 // Cleared before reporting so that WriteError sends this failure to the console
                 // instead of trying the same file again and recursing. All later messages in the
                 // run also go to the console.
-                _WriteError = null;
+                _ErrorOutput = null;
                 WriteError(ex);
             }
             finally
