@@ -429,7 +429,7 @@ namespace ExcelToDB
 		public DataTable TableFromExcelWorksheet(DataTable tblStructure, int SheetNumIndex)
 		{
 			Workbook wb;
-			string WorkBookName = string.Empty;
+			string WorkSheetName = string.Empty;
 			Worksheet ws;
 			if (tblStructure == null)
 				return null;
@@ -455,7 +455,7 @@ namespace ExcelToDB
 					ws = null;
 					ws = wb.Worksheets[SheetNumIndex];
 					DataRow RW;
-					WorkBookName = ws.Name;
+					WorkSheetName = ws.Name;
 					int LastRow = ws.Cells.LastRowIndex;
 					int StartRow = 1;
 					if (!X_Header) StartRow = 0;
@@ -494,7 +494,7 @@ namespace ExcelToDB
 				}
 				catch(Exception Err)
 				{
-					WriteMessage("Error Processing Worksheet \"" + WorkBookName + "\"");
+					WriteMessage("Error Processing Worksheet \"" + WorkSheetName + "\"");
 					WriteError(Err);
 					return null;
 				}	
