@@ -543,9 +543,6 @@ namespace ExcelToDB
 				return;
 		
 			SqlConnection CONN = new SqlConnection(InternalConnString.ToString());
-			SqlCommand CMD = new SqlCommand();
-			CMD.Connection = CONN;
-			CMD.CommandTimeout = InternalConnString.Timeout;
 
 			try
 			{
